@@ -85,10 +85,16 @@ namespace PhoneStage.Tests
             using (var file = System.IO.File.OpenRead(File("layout-v3.xml"))) return (List<LayoutSetting>)new XmlSerializer(typeof(List<LayoutSetting>)).Deserialize(file);
         }
 
+        /// <summary>Saves the preference that shows the Android controls (设置 → 显示安卓调试投屏).</summary>
+        public void ShowAndroid() { System.IO.File.WriteAllText(File("preferences.xml"), "<AppSettings><ShowAndroidDebug>true</ShowAndroidDebug><TagFontSize>13</TagFontSize></AppSettings>"); }
+
         public MainForm Open() { return Main = Ui.Do(() => { var form = new MainForm(); form.Show(); return form; }); }
 
         public void Click(string text) { Ui.Do(() => Ui.Find<Button>(Main, text).PerformClick()); }
-        public void Type(string text) { Ui.Do(() => { Ui.Find<ComboBox>(Main).Text = text; }); }
+        public void Type(string text, string field = null)
+        {
+            Ui.Do(() => { Ui.All(Main).First(control => field == null ? control is ComboBox : control.AccessibleName == field).Text = text; });
+        }
         public bool Shows(string text) { return Ui.Do(() => Ui.All(Main).Any(control => control.Visible && control.Text == text)); }
         public DataGridView Grid { get { return Ui.Find<DataGridView>(Main); } }
         public string[] Column(string name) { return Ui.Do(() => Grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[name].Value)).ToArray()); }
@@ -96,8 +102,8 @@ namespace PhoneStage.Tests
         /// <summary>Opens a window of the scrcpy stand-in, or of its copy under another program name, and waits for it.</summary>
         public Process Launch(string title, string program = "scrcpy", string serial = "R5CT10ABCDE")
         {
-            string path = Path.Combine(Output, "scrcpy-stand-in", "scrcpy.exe");
-            if (program != "scrcpy") System.IO.File.Copy(path, path = Path.Combine(Data, program + ".exe"), true);
+            string path = Path.Combine(Output, "scrcpy-stand-in", "scrcpy.exe"), copy = Path.Combine(Data, program + ".exe");
+            if (program != "scrcpy") { if (!System.IO.File.Exists(copy)) System.IO.File.Copy(path, copy); path = copy; }
             var info = new ProcessStartInfo(path, "--serial=" + serial + " \"--window-title=" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables["ADB"] = Adb;
             started.Add(Process.Start(info));
