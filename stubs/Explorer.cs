@@ -1,6 +1,7 @@
 /*
- * Stand-in for Windows' file manager, explorer.exe, for PhoneStage on Linux, where it is put on
- * PATH by the start command. It shows which folder it opens and, for /select,"PATH", which file
+ * Stand-in for Windows' file manager, explorer.exe, for PhoneStage on Linux, built as
+ * explorer-window.exe and run by the explorer.exe script beside it, which the start command puts on
+ * PATH. It shows which folder it opens and, for /select,"PATH", which file
  * it selects there, in a message window, and prints the same on its output.
  */
 using System;

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
@@ -109,6 +111,27 @@ namespace PhoneStage.Tests
             started.Add(Process.Start(info));
             Ui.Until(() => WindowSources.Find().Any(window => window.Title == title));
             return started.Last();
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
+        }
+
+        /// <summary>Starts the ScreenStream phone stand-in on a port of its own and returns its address.</summary>
+        public Uri Phone()
+        {
+            int port = FreePort();
+            started.Add(Process.Start(new ProcessStartInfo(Path.Combine(Output, "stand-ins", "screenstream-phone.exe"), port.ToString()) { UseShellExecute = false, RedirectStandardOutput = true }));
+            Ui.Until(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } });
+            return new Uri("http://127.0.0.1:" + port + "/");
+        }
+
+        public static LayoutSetting StreamRow(Uri address)
+        {
+            return new LayoutSetting { Key = "screenstream:" + address, StreamAddress = address.AbsoluteUri, Title = address.Authority, Role = address.Authority, Included = true };
         }
 
         public void Dispose()
