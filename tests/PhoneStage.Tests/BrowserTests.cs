@@ -60,7 +60,7 @@ namespace PhoneStage.Tests
                 session.Type(address.AbsoluteUri);
                 session.Click("打开浏览器");
                 Ui.Until(() => session.Shows("观看窗口已关联到「" + address.Authority + "」。"));
-                Assert.Equal(new[] { "ScreenStream" }, session.Column("Title"));
+                Ui.Until(() => session.Column("Title").SequenceEqual(new[] { "ScreenStream" }));
                 Assert.Equal(address.AbsoluteUri, session.SavedLayout().Single().StreamAddress);
                 WindowSource viewer = WindowSources.Find().Single(window => window.ProcessName == "chrome");
                 Ui.Until(() => Math.Abs(WindowSources.ClientSize(viewer.Handle).Width * 1200 - (WindowSources.ClientSize(viewer.Handle).Height - 8) * 540) < 1200);
