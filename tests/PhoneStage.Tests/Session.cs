@@ -102,15 +102,14 @@ namespace PhoneStage.Tests
         public string[] Column(string name) { return Ui.Do(() => Grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[name].Value)).ToArray()); }
 
         /// <summary>Opens a window of the scrcpy stand-in, or of its copy under another program name, and waits for it.</summary>
-        public Process Launch(string title, string program = "scrcpy", string serial = "R5CT10ABCDE")
+        public void Launch(string title, string program = "scrcpy")
         {
             string path = Path.Combine(Output, "scrcpy-stand-in", "scrcpy.exe"), copy = Path.Combine(Data, program + ".exe");
             if (program != "scrcpy") { if (!System.IO.File.Exists(copy)) System.IO.File.Copy(path, copy); path = copy; }
-            var info = new ProcessStartInfo(path, "--serial=" + serial + " \"--window-title=" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            var info = new ProcessStartInfo(path, "--serial=R5CT10ABCDE \"--window-title=" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
             info.EnvironmentVariables["ADB"] = Adb;
             started.Add(Process.Start(info));
             Ui.Until(() => WindowSources.Find().Any(window => window.Title == title));
-            return started.Last();
         }
 
         public static int FreePort()

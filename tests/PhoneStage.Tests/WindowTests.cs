@@ -53,6 +53,7 @@ namespace PhoneStage.Tests
                 session.Open();
                 session.Launch("Android-3");
                 Ui.Until(() => session.Column("Role").SequenceEqual(new[] { "安卓 1" }));
+                Assert.Equal(new[] { "窗口已就绪" }, session.Column("State"));
                 session.Launch("iPhoneMirror — 李四", "iPhoneMirror");
                 Ui.Until(() => session.Column("Role").SequenceEqual(new[] { "安卓 1", "iPhone" }));
                 Ui.Do(() => { session.Grid.Rows[0].Cells["Role"].Value = "主讲"; session.Grid.CurrentCell = session.Grid.Rows[0].Cells["Role"]; });
