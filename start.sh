@@ -9,7 +9,7 @@ out="$here/src/bin/Debug/net48"
 [ -f "$out/PhoneStage.exe" ] || dotnet build "$here/src/PhoneStage.csproj"
 chrome="${XDG_DATA_HOME:-$HOME/.local/share}/Google/Chrome/Application/chrome.exe"
 if [ -x /usr/lib/chromium/chromium ] && [ ! -e "$chrome" ]; then
-    mkdir -p "$(dirname "$chrome")" && cp "$here/stubs/chrome.exe" "$chrome"
+    mkdir -p "$(dirname "$chrome")" && cp "$out/stand-ins/chrome.exe" "$chrome"
 fi
 mono "$out/stand-ins/screenstream-phone.exe" 8080 &
 phone=$!

@@ -60,12 +60,7 @@ namespace PhoneStage.Tests
                 session.Open();
                 foreach (string serial in new[] { "R5CT10ABCDE", "R5CT10FGHIJ" }) {
                     Ui.Later(() => session.Click("USB 投屏"));
-                    Form picker = Ui.Dialog("选择 USB 安卓手机");
-                    Ui.Do(() => {
-                        var list = Ui.Find<ListBox>(picker);
-                        list.SelectedItem = list.Items.Cast<UsbAndroidDevice>().Single(phone => phone.Serial == serial);
-                        Ui.Find<Button>(picker, "开始投屏").PerformClick();
-                    });
+                    Ui.Pick<UsbAndroidDevice>("选择 USB 安卓手机", phone => phone.Serial == serial, "开始投屏");
                     if (serial == "R5CT10ABCDE") Ui.Until(() => session.Shows("请在手机上确认「允许 USB 调试」，然后再点「USB 投屏」。"));
                 }
                 Ui.Until(() => session.Column("Title").SequenceEqual(new[] { "Android-1" }));

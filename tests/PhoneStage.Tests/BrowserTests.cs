@@ -9,16 +9,6 @@ namespace PhoneStage.Tests
 {
     public class BrowserTests
     {
-        static void Pick(string dialogTitle, string windowTitle, string accept)
-        {
-            Form picker = Ui.Dialog(dialogTitle);
-            Ui.Do(() => {
-                var list = Ui.Find<ListBox>(picker);
-                list.SelectedItem = list.Items.Cast<WindowSource>().Single(window => window.Title == windowTitle);
-                Ui.Find<Button>(picker, accept).PerformClick();
-            });
-        }
-
         [Fact]
         public void AddingOtherWindowsMakesTheChosenOneARowNamedByItsTitle()
         {
@@ -26,7 +16,7 @@ namespace PhoneStage.Tests
                 session.Open();
                 session.Launch("讲义 - Notes", "notes");
                 Ui.Later(() => session.Click("添加其他窗口"));
-                Pick("选择其他窗口", "讲义 - Notes", "添加所选窗口");
+                Ui.Pick<WindowSource>("选择其他窗口", window => window.Title == "讲义 - Notes", "添加所选窗口");
                 Ui.Until(() => session.Column("Role").SequenceEqual(new[] { "讲义 - Notes" }));
                 Assert.Equal("notes:讲义 - Notes", session.SavedLayout().Single().Key);
             }
@@ -42,7 +32,7 @@ namespace PhoneStage.Tests
                 Ui.Later(() => session.Click("添加观看窗口"));
                 Form picker = Ui.Dialog("选择 ScreenStream 观看窗口");
                 Assert.Equal(new[] { "ScreenStream" }, Ui.Do(() => Ui.Find<ListBox>(picker).Items.Cast<WindowSource>().Select(window => window.Title).ToArray()));
-                Pick("选择 ScreenStream 观看窗口", "ScreenStream", "添加窗口");
+                Ui.Pick<WindowSource>("选择 ScreenStream 观看窗口", window => window.Title == "ScreenStream", "添加窗口");
                 Ui.Until(() => session.Column("Title").SequenceEqual(new[] { "ScreenStream" }));
             }
         }

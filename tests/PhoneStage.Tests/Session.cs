@@ -54,6 +54,17 @@ namespace PhoneStage.Tests
             Until(() => (found = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Text == title)) != null);
             return found;
         }
+
+        /// <summary>Chooses one item in the program's open picker dialog and accepts it.</summary>
+        public static void Pick<T>(string title, Func<T, bool> item, string accept)
+        {
+            Form picker = Dialog(title);
+            Do(() => {
+                var list = Find<ListBox>(picker);
+                list.SelectedItem = list.Items.Cast<T>().Single(item);
+                Find<Button>(picker, accept).PerformClick();
+            });
+        }
     }
 
     /// <summary>One test's data folder (XDG_DATA_HOME), its control window and the windows it starts.</summary>

@@ -61,12 +61,7 @@ namespace PhoneStage.Tests
                 session.Click("刷新");
                 Assert.Equal(new[] { "iPhone" }, session.Column("Role"));
                 Ui.Later(() => session.Click("添加其他窗口"));
-                Form picker = Ui.Dialog("选择其他窗口");
-                Ui.Do(() => {
-                    var list = Ui.Find<ListBox>(picker);
-                    list.SelectedItem = list.Items.Cast<WindowSource>().Single(window => window.Title == "Android-3");
-                    Ui.Find<Button>(picker, "添加所选窗口").PerformClick();
-                });
+                Ui.Pick<WindowSource>("选择其他窗口", window => window.Title == "Android-3", "添加所选窗口");
                 Ui.Until(() => session.Column("Role").SequenceEqual(new[] { "iPhone", "主讲" }));
             }
         }
