@@ -81,18 +81,14 @@ namespace PhoneStage.Tests
         [Fact]
         public void InstallingScreenStreamChecksTheApk()
         {
-            string apk = Path.Combine(Session.Output, "安装包", "ScreenStream-4.5.2.apk");
             using (var session = new Session()) {
                 session.Open();
                 session.Click("USB 快速安装 ScreenStream");
                 Assert.True(session.Shows("请将 ScreenStream-4.5.2.apk 放到工具旁的「安装包」文件夹。"));
-                Directory.CreateDirectory(Path.GetDirectoryName(apk));
-                File.WriteAllText(apk, "not the APK");
-                try {
+                Session.WithApk("not the APK", () => {
                     session.Click("USB 快速安装 ScreenStream");
                     Ui.Until(() => session.Shows("ScreenStream 安装包与已验签的 4.5.2 版本不一致。"));
-                }
-                finally { File.Delete(apk); }
+                });
             }
         }
     }

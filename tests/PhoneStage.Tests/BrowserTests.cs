@@ -60,22 +60,18 @@ namespace PhoneStage.Tests
         [Fact]
         public void OpeningTheApkLocationShowsItInTheFileManagerOrSaysItIsMissing()
         {
-            string apk = Path.Combine(Session.Output, "安装包", "ScreenStream-4.5.2.apk");
             using (var session = new Session()) {
                 Environment.SetEnvironmentVariable("PATH", Path.Combine(Session.Output, "stand-ins") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
                 session.Open();
                 session.Click("打开 APK 位置");
                 Assert.True(session.Shows("安装目录中缺少 ScreenStream APK，请重新运行电脑安装包。"));
-                Directory.CreateDirectory(Path.GetDirectoryName(apk));
-                File.WriteAllText(apk, "");
-                try {
+                Session.WithApk("", () => {
                     session.Click("打开 APK 位置");
                     Assert.True(session.Shows("将 APK 发到安卓手机安装，打开 ScreenStream 并开始局域网共享。"));
                     WindowSource shown = null;
-                    Ui.Until(() => (shown = WindowSources.Find().FirstOrDefault(window => window.Title == "explorer.exe stand-in: " + Path.GetDirectoryName(apk))) != null);
+                    Ui.Until(() => (shown = WindowSources.Find().FirstOrDefault(window => window.Title == "explorer.exe stand-in: " + Path.GetDirectoryName(Session.Apk))) != null);
                     Process.GetProcessById((int)shown.ProcessId).Kill();
-                }
-                finally { File.Delete(apk); }
+                });
             }
         }
     }

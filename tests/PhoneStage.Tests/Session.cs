@@ -72,6 +72,7 @@ namespace PhoneStage.Tests
     {
         public static readonly string Output = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string Adb = Path.Combine(Output, "scrcpy-stand-in", "adb.exe");
+        public static readonly string Apk = Path.Combine(Output, "安装包", "ScreenStream-4.5.2.apk");
         public readonly string Data = Path.Combine(Path.GetTempPath(), "phonestage-test-" + Guid.NewGuid().ToString("N"));
         public MainForm Main;
         readonly List<Process> started = new List<Process>();
@@ -121,6 +122,14 @@ namespace PhoneStage.Tests
             info.EnvironmentVariables["ADB"] = Adb;
             started.Add(Process.Start(info));
             Ui.Until(() => WindowSources.Find().Any(window => window.Title == title));
+        }
+
+        /// <summary>Puts a file where the program looks for the ScreenStream APK while the action runs.</summary>
+        public static void WithApk(string content, Action action)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Apk));
+            System.IO.File.WriteAllText(Apk, content);
+            try { action(); } finally { System.IO.File.Delete(Apk); }
         }
 
         public static int FreePort()
