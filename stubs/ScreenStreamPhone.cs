@@ -19,6 +19,7 @@ namespace PhoneStage.StandIns
     static class ScreenStreamPhone
     {
         const string Boundary = "screenstream-frame";
+        static readonly object drawing = new object();
         static int frames;
 
         static void Main(string[] args)
@@ -64,13 +65,15 @@ namespace PhoneStage.StandIns
             stream.Write(bytes, 0, bytes.Length);
         }
 
+        // One frame at a time: Mono's drawing library crashes when clients' threads draw at once.
         static byte[] DrawFrame()
         {
-            int frame = Interlocked.Increment(ref frames);
+            lock (drawing)
             using (var screen = new Bitmap(540, 1200))
             using (Graphics canvas = Graphics.FromImage(screen))
             using (var font = new Font(FontFamily.GenericSansSerif, 48))
             using (var output = new MemoryStream()) {
+                int frame = ++frames;
                 canvas.Clear(Color.FromArgb(30, 60 + frame % 120, 110));
                 canvas.DrawString(DateTime.Now.ToString("HH:mm:ss"), font, Brushes.White, 90, 420);
                 canvas.DrawString("#" + frame, font, Brushes.White, 90, 560);

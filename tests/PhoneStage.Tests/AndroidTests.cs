@@ -19,7 +19,7 @@ namespace PhoneStage.Tests
                 session.Click("配对并投屏");
                 Ui.Until(() => session.Column("Role").SequenceEqual(new[] { "安卓 1" }));
                 Assert.Equal(new[] { "Android-1" }, session.Column("Title"));
-                Assert.True(Ui.Do(() => Ui.All(session.Main).Where(box => box.AccessibleName == Code || box.AccessibleName == Address).All(box => box.Text == "")));
+                Ui.Until(() => Ui.All(session.Main).Where(box => box.AccessibleName == Code || box.AccessibleName == Address).All(box => box.Text == ""));
             }
         }
 

@@ -19,11 +19,17 @@ namespace PhoneStage.Tests
         static Control Start()
         {
             Control control = null;
+            Exception failure = null;
             var ready = new ManualResetEvent(false);
-            var thread = new Thread(() => { control = new Control(); control.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+            var thread = new Thread(() => {
+                try { control = new Control(); control.CreateControl(); }
+                catch (Exception error) { failure = error; }
+                ready.Set();
+                if (failure == null) Application.Run();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            ready.WaitOne();
+            if (!ready.WaitOne(60000) || failure != null) throw new InvalidOperationException("no UI thread", failure);
             return control;
         }
 
@@ -81,7 +87,7 @@ namespace PhoneStage.Tests
         public Session(string phones = null)
         {
             Directory.CreateDirectory(Folder);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+            foreach (string folder in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_CACHE_HOME" }) Environment.SetEnvironmentVariable(folder, Data);
             Environment.SetEnvironmentVariable("ADB_PHONES", Path.Combine(Data, "phones.txt"));
             System.IO.File.WriteAllText(Path.Combine(Data, "phones.txt"), phones ?? System.IO.File.ReadAllText(Path.Combine(Output, "scrcpy-stand-in", "phones.txt")));
         }
