@@ -67,16 +67,15 @@ static unsigned char *Property(Window window, const char *name, Atom *type, unsi
     return data;
 }
 
-static int HasStates(Window window, const char *first, const char *second)
+static int HasState(Window window, const char *name)
 {
-    Atom type, wanted[2] = { XInternAtom(display, first, False), XInternAtom(display, second, False) };
+    Atom type, wanted = XInternAtom(display, name, False);
     unsigned long count, index;
     int found = 0;
     long *states = (long *)Property(window, "_NET_WM_STATE", &type, &count);
-    for (index = 0; states && index < count; index++)
-        found |= (states[index] == (long)wanted[0]) | (states[index] == (long)wanted[1]) << 1;
+    for (index = 0; states && index < count; index++) found |= states[index] == (long)wanted;
     if (states) XFree(states);
-    return found == 3;
+    return found;
 }
 
 /* Copies UTF-8 (or Latin-1) text into a UTF-16 buffer of capacity units, terminator included. */
@@ -134,12 +133,12 @@ int IsIconic(Window window)
     state = (long *)Property(window, "WM_STATE", &type, &count);
     iconic = state && count > 0 && state[0] == IconicState;
     if (state) XFree(state);
-    return End(iconic || HasStates(window, "_NET_WM_STATE_HIDDEN", "_NET_WM_STATE_HIDDEN"));
+    return End(iconic || HasState(window, "_NET_WM_STATE_HIDDEN"));
 }
 
 int IsZoomed(Window window)
 {
-    return Begin() ? End(HasStates(window, "_NET_WM_STATE_MAXIMIZED_VERT", "_NET_WM_STATE_MAXIMIZED_HORZ")) : End(0);
+    return Begin() ? End(HasState(window, "_NET_WM_STATE_MAXIMIZED_VERT") && HasState(window, "_NET_WM_STATE_MAXIMIZED_HORZ")) : End(0);
 }
 
 int GetWindowText(Window window, uint16_t *buffer, int capacity)
@@ -173,13 +172,14 @@ uint32_t GetWindowThreadProcessId(Window window, uint32_t *id)
     XResClientIdSpec spec = { window, XRES_CLIENT_ID_PID_MASK };
     XResClientIdValue *values = NULL;
     long found = 0, index;
+    pid_t owner;
     Atom type; unsigned long count; long *pid;
     *id = 0;
     if (!Begin() || !Attributes(window, &attributes)) return End(0);
     if ((pid = (long *)Property(window, "_NET_WM_PID", &type, &count)) != NULL && count > 0) *id = (uint32_t)pid[0];
     if (pid) XFree(pid);
     if (*id == 0 && XResQueryClientIds(display, 1, &spec, &found, &values) == Success && !failed)
-        for (index = 0; index < found && *id == 0; index++) if (XResGetClientPid(&values[index]) > 0) *id = XResGetClientPid(&values[index]);
+        for (index = 0; index < found && *id == 0; index++) owner = XResGetClientPid(&values[index]), *id = owner > 0 ? (uint32_t)owner : 0;
     if (values) XResClientIdsDestroy(found, values);
     return End(1);
 }
@@ -237,18 +237,23 @@ int DwmRegisterThumbnail(Window target, Window source, intptr_t *thumbnail)
     return E_INVALIDARG;
 }
 
-int DwmUpdateThumbnailProperties(intptr_t thumbnail, const void *properties)
+static int Registered(intptr_t thumbnail)
 {
     int index;
-    for (index = 0; index < 64; index++)
-        if (thumbnail != 0 && thumbnails[index].id == thumbnail) return Alive(thumbnails[index].source) ? 0 : E_INVALIDARG;
-    return E_INVALIDARG;
+    for (index = 0; index < 64; index++) if (thumbnail != 0 && thumbnails[index].id == thumbnail) return index;
+    return -1;
+}
+
+int DwmUpdateThumbnailProperties(intptr_t thumbnail, const void *properties)
+{
+    int index = Registered(thumbnail);
+    return index >= 0 && Alive(thumbnails[index].source) ? 0 : E_INVALIDARG;
 }
 
 int DwmUnregisterThumbnail(intptr_t thumbnail)
 {
-    int index;
-    for (index = 0; index < 64; index++)
-        if (thumbnail != 0 && thumbnails[index].id == thumbnail) { thumbnails[index].id = 0; return 0; }
-    return E_INVALIDARG;
+    int index = Registered(thumbnail);
+    if (index < 0) return E_INVALIDARG;
+    thumbnails[index].id = 0;
+    return 0;
 }
