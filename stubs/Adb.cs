@@ -19,6 +19,8 @@ namespace PhoneStage.StandIns
         {
             public string Serial, Model, Link, State, Ip, PairingPort, ConnectPort, Code, Guid;
             public string Address { get { return Ip + ":" + ConnectPort; } }
+            /// <summary>The serial that adb shows for the phone: a Wi-Fi phone's is its connect address.</summary>
+            public string Shown { get { return Link == "usb" ? Serial : Address; } }
         }
 
         static List<string> state;
@@ -35,8 +37,10 @@ namespace PhoneStage.StandIns
                     PairingPort = fields[5], ConnectPort = fields[6], Code = fields[7], Guid = fields[8]
                 }).ToArray();
             state = File.Exists(statePath) ? File.ReadAllLines(statePath).ToList() : new List<string>();
+            string before = string.Join("\n", state);
             int result = Answer(args, phones);
-            File.WriteAllLines(statePath, state);
+            // Only a change is written, so that calls at once don't read a half-written file.
+            if (string.Join("\n", state) != before) File.WriteAllLines(statePath, state);
             return result;
         }
 
@@ -53,8 +57,8 @@ namespace PhoneStage.StandIns
                 Console.WriteLine("List of devices attached");
                 for (int index = 0; index < attached.Length; index++) {
                     Phone phone = attached[index];
-                    string serial = phone.Link == "usb" ? phone.Serial : phone.Address, product = phone.Model.ToLowerInvariant();
-                    Console.WriteLine(serial.PadRight(22) + " " + phone.State + (args.Length == 1 ? "" : (phone.Link == "usb" ? " usb:1-" + (index + 1) : "") +
+                    string product = phone.Model.ToLowerInvariant();
+                    Console.WriteLine(phone.Shown.PadRight(22) + " " + phone.State + (args.Length == 1 ? "" : (phone.Link == "usb" ? " usb:1-" + (index + 1) : "") +
                         " product:" + product + " model:" + phone.Model + " device:" + product + " transport_id:" + (index + 1)));
                 }
                 Console.WriteLine();
@@ -87,7 +91,7 @@ namespace PhoneStage.StandIns
                 return 0;
             }
             if (args.Length < 3 || args[0] != "-s") return Fail("adb: unknown command " + command);
-            Phone target = attached.FirstOrDefault(phone => (phone.Link == "usb" ? phone.Serial : phone.Address) == args[1]);
+            Phone target = attached.FirstOrDefault(phone => phone.Shown == args[1]);
             if (target == null) return Fail("error: device '" + args[1] + "' not found");
             if (target.State != "device") return Fail("error: device " + target.State);
             string request = string.Join(" ", args.Skip(2));
