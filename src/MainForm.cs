@@ -742,7 +742,7 @@ namespace PhoneStage {
         }
 
         private string NextAndroidTitle() {
-            var used = new HashSet<string>(WindowSources.Find().Select(window => window.Title).Concat(slots.Select(slot => slot.Setting.Title)), StringComparer.OrdinalIgnoreCase);
+            var used = new HashSet<string>(WindowSources.Find().Select(window => window.Title).Concat(slots.Select(slot => slot.Setting.Title)).Concat(removedSlots.Values.Select(setting => setting.Title)), StringComparer.OrdinalIgnoreCase);
             int number = 1;
             while (used.Contains("Android-" + number)) number++;
             return "Android-" + number;

@@ -40,15 +40,16 @@ namespace PhoneStage.Tests
         }
 
         [Fact]
-        public void ReconnectingAPairedPhoneByItsAddressOpensItsMirror()
+        public void ReconnectingAPairedPhoneByItsAddressOpensItsMirrorUnderATitleNoRemovedRowHolds()
         {
             using (var session = new Session()) {
                 File.WriteAllText(Path.Combine(session.Data, "phones.txt.state"), "paired R3CW60XYZQP\n");
+                session.SaveLayout("layout-v3.xml", new LayoutSetting { Key = "scrcpy:Android-1", Title = "Android-1", Kind = "安卓", Role = "安卓 1", Removed = true });
                 session.ShowAndroid();
                 session.Open();
                 session.Type("127.0.0.1:41023", Address);
                 session.Click("已配对，直接连");
-                Ui.Until(() => session.Column("Title").SequenceEqual(new[] { "Android-1" }));
+                Ui.Until(() => session.Column("Title").SequenceEqual(new[] { "Android-2" }));
             }
         }
 
