@@ -823,12 +823,13 @@ namespace PhoneStage {
             var assigned = new HashSet<IntPtr>();
             bool changed = false;
             // Reuse a window only while its owning process is unchanged. This stops a closed
-            // player's HWND being reused for an older address with the same window title.
+            // player's HWND being reused for an older address with the same window title. Nor does
+            // a title match take a window that another row still holds by its handle.
             foreach (Slot item in slots) {
                 WindowSource previous = item.Window;
                 WindowSource match;
                 if (item.Window == null || !byHandle.TryGetValue(item.Window.Handle, out match) || item.Window.ProcessId != match.ProcessId)
-                    byKey.TryGetValue(item.Setting.Key, out match);
+                    if (byKey.TryGetValue(item.Setting.Key, out match) && slots.Any(other => other != item && other.Window != null && other.Window.Handle == match.Handle && other.Window.ProcessId == match.ProcessId)) match = null;
                 if (match != null && !assigned.Add(match.Handle)) match = null;
                 if (item.Window == null ? match != null : match == null || item.Window.Handle != match.Handle || item.Window.Title != match.Title || item.Window.Minimized != match.Minimized) changed = true;
                 item.Window = match;
@@ -1047,7 +1048,7 @@ namespace PhoneStage {
             try {
                 using (var file = File.OpenRead(path)) {
                     var saved = (List<LayoutSetting>)serializer.Deserialize(file); var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (LayoutSetting item in saved.Where(item => item != null && !string.IsNullOrEmpty(item.Key) && keys.Add(item.Key))) {
+                    foreach (LayoutSetting item in saved.Where(item => item != null && !string.IsNullOrEmpty(item.Key) && keys.Add(item.Key + " " + item.StreamAddress))) {
                         if (item.Removed) removedSlots[item.Key] = item;
                         else slots.Add(new Slot { Setting = item });
                     }

@@ -45,13 +45,19 @@ namespace PhoneStage.Tests
                 string chrome = Path.Combine(session.Data, "Google", "Chrome", "Application", "chrome.exe");
                 Directory.CreateDirectory(Path.GetDirectoryName(chrome));
                 File.Copy(Path.Combine(Session.Output, "stand-ins", "chrome.exe"), chrome);
-                session.SaveLayout("layout-v3.xml", Session.StreamRow(address));
+                // An older address's row whose viewing window, of the same title, was closed.
+                LayoutSetting older = Session.StreamRow(new Uri("http://127.0.0.1:" + Session.FreePort() + "/"));
+                older.Key = "chrome:ScreenStream";
+                session.SaveLayout("layout-v3.xml", older, Session.StreamRow(address));
                 session.Open();
                 session.Type(address.AbsoluteUri);
                 session.Click("打开浏览器");
                 Ui.Until(() => session.Shows("观看窗口已关联到「" + address.Authority + "」。"));
-                Ui.Until(() => session.Column("Title").SequenceEqual(new[] { "ScreenStream" }));
-                Assert.Equal(address.AbsoluteUri, session.SavedLayout().Single().StreamAddress);
+                Ui.Until(() => WindowSources.Find().Any(window => window.ProcessName == "chrome" && window.Title == "ScreenStream"));
+                session.Click("刷新");
+                Ui.Until(() => session.Column("State").SequenceEqual(new[] { "等待画面", "画面已连接" }));
+                Assert.Equal("ScreenStream", session.Column("Title")[1]);
+                Assert.Equal(address.AbsoluteUri, session.SavedLayout()[1].StreamAddress);
                 WindowSource viewer = WindowSources.Find().Single(window => window.ProcessName == "chrome");
                 Ui.Until(() => Math.Abs(WindowSources.ClientSize(viewer.Handle).Width * 1200 - (WindowSources.ClientSize(viewer.Handle).Height - 8) * 540) < 1200);
             }
