@@ -1,7 +1,4 @@
 using System;
-using System.Drawing.Imaging;
-using System.IO.Ports;
-using System.Windows.Forms;
 
 namespace PhoneStage
 {
