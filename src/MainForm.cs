@@ -37,7 +37,7 @@ namespace PhoneStage {
         private readonly HashSet<IntPtr> sizingViewers = new HashSet<IntPtr>();
         private readonly Label streamStatus = new Label();
         private readonly Button moveUp = new Button(), moveDown = new Button(), remove = new Button(), tagColor = new Button();
-        private readonly NumericUpDown tagSize = new NumericUpDown { Minimum = 10, Maximum = 42, Value = 13, Width = 86 };
+        private readonly NumericUpDown tagSize = new NumericUpDown { Minimum = LayoutSetting.MinTagFontSize, Maximum = LayoutSetting.MaxTagFontSize, Value = LayoutSetting.DefaultTagFontSize, Width = 86 };
         private readonly Button pair = new Button(), reconnect = new Button();
         private readonly TextBox pairingCode = new TextBox { Width = 122, MaxLength = 6, UseSystemPasswordChar = true };
         private readonly TextBox pairingAddress = new TextBox { Width = 248 };
@@ -54,7 +54,7 @@ namespace PhoneStage {
         private readonly XmlSerializer settingsSerializer = new XmlSerializer(typeof(AppSettings));
         private readonly string layoutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PhoneStage", "layout-v3.xml");
         private bool populating;
-        private AppSettings preferences = new AppSettings { TagFontSize = 13 };
+        private AppSettings preferences = new AppSettings { TagFontSize = LayoutSetting.DefaultTagFontSize };
         private bool layoutSaved = true;
 
         public MainForm() {
@@ -1069,7 +1069,7 @@ namespace PhoneStage {
                     if (loaded != null) preferences = loaded;
                 }
             } catch (InvalidOperationException) { } catch (IOException) { } catch (UnauthorizedAccessException) { }
-            if (preferences.TagFontSize < 10 || preferences.TagFontSize > 42) preferences.TagFontSize = 13;
+            if (preferences.TagFontSize < LayoutSetting.MinTagFontSize || preferences.TagFontSize > LayoutSetting.MaxTagFontSize) preferences.TagFontSize = LayoutSetting.DefaultTagFontSize;
             if (preferences.CustomPalette != null && (preferences.CustomPalette.Length < 4 || preferences.CustomPalette.Length > 8))
                 preferences.CustomPalette = null;
             if (preferences.Theme < 0 || preferences.Theme > palettes.Length || (preferences.Theme == palettes.Length && preferences.CustomPalette == null))

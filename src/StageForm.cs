@@ -39,7 +39,7 @@ namespace PhoneStage
         readonly Timer timer = new Timer { Interval = 700 };
         readonly Timer frameTimer = new Timer { Interval = 50 };
         List<Slot> slots = new List<Slot>();
-        int tagSize = 13;
+        int tagSize = LayoutSetting.DefaultTagFontSize;
         bool fullScreen;
         Rectangle previousBounds;
         FormWindowState previousState;
@@ -57,7 +57,7 @@ namespace PhoneStage
             timer.Start();
         }
 
-        public void UpdateSources(IEnumerable<Slot> items, int fontSize = 13)
+        public void UpdateSources(IEnumerable<Slot> items, int fontSize = LayoutSetting.DefaultTagFontSize)
         {
             tagSize = fontSize;
             slots = items.Where(item => item.Setting.Included).ToList();
@@ -182,7 +182,7 @@ namespace PhoneStage
                 if (tile.Feed == null || !tile.Feed.Draw(e.Graphics, tile.Area, out status))
                     if (!tile.Playing) TextRenderer.DrawText(e.Graphics, status, Font, tile.Area, Color.Silver, format);
             }
-            if (tiles.Count == 0) TextRenderer.DrawText(e.Graphics, "在控制窗选择画面", GetTagFont(13), ClientRectangle, Color.Silver, format);
+            if (tiles.Count == 0) TextRenderer.DrawText(e.Graphics, "在控制窗选择画面", GetTagFont(LayoutSetting.DefaultTagFontSize), ClientRectangle, Color.Silver, format);
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
