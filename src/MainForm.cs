@@ -88,7 +88,7 @@ namespace PhoneStage {
             var settings = new Button(); StyleButton(settings, "设置", false);
             var debug = new ToolStripMenuItem("显示安卓调试投屏") { CheckOnClick = true };
             var themes = new ToolStripMenuItem("色卡主题");
-            for (int ch = 0; ch < themeNames.Length; ch++) { int theme = ch; var item = new ToolStripMenuItem(themeNames[ch]); item.Click += delegate { ChangeTheme(theme); }; themes.DropDownItems.Add(item); }
+            for (int index = 0; index < themeNames.Length; index++) { int theme = index; var item = new ToolStripMenuItem(themeNames[index]); item.Click += delegate { ChangeTheme(theme); }; themes.DropDownItems.Add(item); }
             var customTheme = new ToolStripMenuItem("自定义色卡"); customTheme.Click += delegate { ChangeTheme(palettes.Length); };
             themes.DropDownItems.Add(customTheme);
             var editTheme = new ToolStripMenuItem("编辑自定义色卡…"); editTheme.Click += delegate { EditCustomPalette(); };
@@ -255,7 +255,7 @@ namespace PhoneStage {
 
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 if (preferences.Theme == palettes.Length && preferences.CustomPalette.Length != size.Value) ClearPaletteAssignments();
-                preferences.CustomPalette = Enumerable.Take(swatches, (int)size.Value).ToArray();
+                preferences.CustomPalette = swatches.Take((int)size.Value).ToArray();
                 ChangeTheme(palettes.Length);
             }
         }
@@ -402,7 +402,7 @@ namespace PhoneStage {
             try {
                 AndroidPairing connector = OpenUsbConnector();
                 if (connector == null) { streamStatus.Text = "未找到 ADB。可以重新安装电脑程序，或打开 APK 位置手动安装。"; return; }
-                UsbAndroidDevice[] phones = await Task.Run((Func<UsbAndroidDevice[]>)connector.FindUsbDevices);
+                UsbAndroidDevice[] phones = await Task.Run(connector.FindUsbDevices);
                 if (IsDisposed || Disposing) return;
                 if (phones.Length == 0) throw new InvalidOperationException("请用数据线连接安卓手机，开启 USB 调试后再点此按钮。");
                 UsbAndroidDevice phone = phones.Length == 1 ? phones[0] : PickItems("选择要安装 ScreenStream 的手机", "安装", phones, SelectionMode.One).FirstOrDefault();
@@ -434,7 +434,7 @@ namespace PhoneStage {
             try {
                 AndroidPairing connector = OpenUsbConnector();
                 if (connector == null) { streamStatus.Text = "未找到 ADB。请填写手机 ScreenStream 显示的观看地址。"; return false; }
-                UsbAndroidDevice[] phones = await Task.Run((Func<UsbAndroidDevice[]>)connector.FindUsbDevices);
+                UsbAndroidDevice[] phones = await Task.Run(connector.FindUsbDevices);
                 if (IsDisposed || Disposing) return false;
                 if (phones.Length == 0) throw new InvalidOperationException("接上 USB 手机可识别地址。已用过的地址可以直接从列表选择。");
                 UsbAndroidDevice phone = phones.Length == 1 ? phones[0] : PickItems("选择要识别的手机", "识别地址", phones, SelectionMode.One).FirstOrDefault();
@@ -479,7 +479,7 @@ namespace PhoneStage {
                     Uri address;
                     if (TryStreamAddress(line.Trim(), out address) && !streamAddresses.Contains(address)) streamAddresses.Add(address);
                 }
-                streamUrl.Items.AddRange(streamAddresses.Select(address => (object)address.AbsoluteUri).ToArray());
+                streamUrl.Items.AddRange(streamAddresses.Select(address => address.AbsoluteUri).ToArray());
             }
             catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
@@ -707,7 +707,7 @@ namespace PhoneStage {
                 var connector = new AndroidPairing(scrcpyPath);
                 string device;
                 if (connection == AndroidConnection.Usb) {
-                    UsbAndroidDevice[] phones = await Task.Run((Func<UsbAndroidDevice[]>)connector.FindUsbDevices).ConfigureAwait(true);
+                    UsbAndroidDevice[] phones = await Task.Run(connector.FindUsbDevices).ConfigureAwait(true);
                     if (IsDisposed || Disposing) return;
                     if (phones.Length == 0) throw new InvalidOperationException("电脑还没识别到 USB 安卓。请解锁手机，开启 USB 调试，并确认使用的是数据线。");
                     UsbAndroidDevice phone = phones.Length == 1 ? phones[0] : PickItems("选择 USB 安卓手机", "开始投屏", phones, SelectionMode.One).FirstOrDefault();
@@ -977,7 +977,7 @@ namespace PhoneStage {
         private void PickTagColor() {
             Slot slot = SelectedSlot();
             if (slot == null) return;
-            using (ColorDialog dialog = new ColorDialog { Color = slot.Setting.TagBackground, AnyColor = true, CustomColors = ActivePalette.Select(rgb => System.Drawing.ColorTranslator.ToWin32(PaletteColor(rgb))).ToArray() }) {
+            using (ColorDialog dialog = new ColorDialog { Color = slot.Setting.TagBackground, AnyColor = true, CustomColors = ActivePalette.Select(rgb => ColorTranslator.ToWin32(PaletteColor(rgb))).ToArray() }) {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 slot.Setting.TagColorArgb = dialog.Color.ToArgb(); slot.Setting.UseThemeColor = false;
             }

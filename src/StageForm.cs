@@ -35,7 +35,7 @@ namespace PhoneStage
         readonly Dictionary<IntPtr, IntPtr> thumbnails = new Dictionary<IntPtr, IntPtr>();
         readonly Dictionary<Uri, ScreenStreamFeed> feeds = new Dictionary<Uri, ScreenStreamFeed>();
         readonly List<Tile> tiles = new List<Tile>();
-        readonly System.Collections.Generic.Dictionary<int, Font> tagFonts = new System.Collections.Generic.Dictionary<int, Font>();
+        readonly Dictionary<int, Font> tagFonts = new Dictionary<int, Font>();
         readonly Timer timer = new Timer { Interval = 700 };
         readonly Timer frameTimer = new Timer { Interval = 50 };
         List<Slot> slots = new List<Slot>();
