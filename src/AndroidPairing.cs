@@ -1,5 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace PhoneStage {
     internal sealed class AndroidPairing {
@@ -30,7 +39,7 @@ namespace PhoneStage {
                     if (File.Exists(candidate))
                         return candidate;
                 }
-            } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
+            } catch (IOException) { } catch (UnauthorizedAccessException) { }
             var pathValues = Environment.GetEnvironmentVariable("PATH") ?? "";
             foreach (string value in pathValues.Split(Path.PathSeparator)) {
                 string candidate;
@@ -46,7 +55,7 @@ namespace PhoneStage {
         }
 
         internal static string FindAdb(string scrcpyPath = null) {
-            foreach (var process in System.Diagnostics.Process.GetProcessesByName("adb")) {
+            foreach (var process in Process.GetProcessesByName("adb")) {
                 using (process) {
                     try {
                         string processPath = process.MainModule.FileName;
@@ -63,28 +72,27 @@ namespace PhoneStage {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "Android", "Sdk", "platform-tools", "adb.exe")
             };
-            return System.Linq.Enumerable.FirstOrDefault(candidates, File.Exists);
+            return candidates.FirstOrDefault(File.Exists);
         }
 
         public string Pair(string pin, string manualAddress) {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(pin, "^[0-9]{6}$"))
+            if (!Regex.IsMatch(pin, "^[0-9]{6}$"))
                 throw new InvalidOperationException("请输入手机弹窗里的 6 位配对码。");
-            System.Net.IPEndPoint endpoint = manualAddress.Length == 0 ? FindPairingEndpoint() : ParseAddress(manualAddress, "配对弹窗");
+            IPEndPoint endpoint = manualAddress.Length == 0 ? FindPairingEndpoint() : ParseAddress(manualAddress, "配对弹窗");
             Reply pair = Run("pair " + endpoint, pin);
             if (pair.ExitCode != 0 || pair.Output.IndexOf("Successfully paired", StringComparison.OrdinalIgnoreCase) < 0)
                 throw new InvalidOperationException("配对失败。请重新打开手机的配对码弹窗，核对当前配对码再试。");
 
-            string guid = System.Text.RegularExpressions.Regex.Match(pair.Output, @"guid=([^\]\s]+)").Groups[1].Value;
+            string guid = Regex.Match(pair.Output, @"guid=([^\]\s]+)").Groups[1].Value;
             string already = FindOnline(endpoint.Address, guid);
             if (already != null)
                 return already;
-            System.Net.IPEndPoint[] services = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(ReadServices(), service => service.Type == ConnectType && service.Address.Address.Equals(endpoint.Address) &&
-                    (guid.Length == 0 || service.Name.Equals(guid, StringComparison.OrdinalIgnoreCase))), service => service.Address)));
+            IPEndPoint[] services = ReadServices().Where(service => service.Type == ConnectType && service.Address.Address.Equals(endpoint.Address) &&
+                    (guid.Length == 0 || service.Name.Equals(guid, StringComparison.OrdinalIgnoreCase))).Select(service => service.Address).Distinct().ToArray();
             if (services.Length == 1)
                 Run("connect " + services[0], null);
             for (int attempt = 0; attempt < 6; attempt++) {
-                System.Threading.Thread.Sleep(350);
+                Thread.Sleep(350);
                 string device = FindOnline(endpoint.Address, guid);
                 if (device != null)
                     return device;
@@ -93,7 +101,7 @@ namespace PhoneStage {
         }
 
         public string ConnectPaired(string manualAddress) {
-            System.Net.IPEndPoint endpoint;
+            IPEndPoint endpoint;
             if (manualAddress.Length > 0) {
                 endpoint = ParseAddress(manualAddress, "无线调试主页");
                 Run("connect " + endpoint, null);
@@ -106,8 +114,7 @@ namespace PhoneStage {
             if (online.Length == 1)
                 return online[0];
             if (online.Length == 0) {
-                System.Net.IPEndPoint[] connectServices = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(
-                    System.Linq.Enumerable.Where(ReadServices(), service => service.Type == ConnectType), service => service.Address)));
+                IPEndPoint[] connectServices = ReadServices().Where(service => service.Type == ConnectType).Select(service => service.Address).Distinct().ToArray();
                 if (connectServices.Length == 1)
                     return ConnectPaired(connectServices[0].ToString());
             }
@@ -115,83 +122,83 @@ namespace PhoneStage {
         }
 
         public UsbAndroidDevice[] FindUsbDevices() {
-            var devices = new System.Collections.Generic.List<UsbAndroidDevice>();
+            var devices = new List<UsbAndroidDevice>();
             Reply reply = Run("devices -l", null);
             if (reply.ExitCode != 0)
                 throw new InvalidOperationException("安卓连接工具暂时无法读取设备，请重试。");
-            foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(reply.Output,
+            foreach (Match match in Regex.Matches(reply.Output,
                 @"(?m)^(?<serial>\S+)[ \t]+(?<state>device|unauthorized|offline)\b(?<details>[^\r\n]*)")) {
                 string serial = match.Groups["serial"].Value;
                 string details = match.Groups["details"].Value;
-                bool usbExplicit = System.Text.RegularExpressions.Regex.IsMatch(details, @"\busb:\S+");
+                bool usbExplicit = Regex.IsMatch(details, @"\busb:\S+");
                 bool wifi = serial.Contains(":") || serial.StartsWith("emulator-", StringComparison.OrdinalIgnoreCase) ||
                     serial.IndexOf("._adb-", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (usbExplicit || !wifi) {
-                    string model = System.Text.RegularExpressions.Regex.Match(details, @"\bmodel:(\S+)").Groups[1].Value.Replace('_', ' ');
+                    string model = Regex.Match(details, @"\bmodel:(\S+)").Groups[1].Value.Replace('_', ' ');
                     devices.Add(new UsbAndroidDevice { Serial = serial, State = match.Groups["state"].Value, Model = model });
                 }
             }
             return devices.ToArray();
         }
 
-        public System.Net.IPAddress ReadWifiAddress(string serial) {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(serial, @"^[A-Za-z0-9_.:\[\]%-]+$") ||
-                !System.Linq.Enumerable.Any(FindUsbDevices(), device => device.Serial == serial && device.State == "device"))
+        public IPAddress ReadWifiAddress(string serial) {
+            if (!Regex.IsMatch(serial, @"^[A-Za-z0-9_.:\[\]%-]+$") ||
+                !FindUsbDevices().Any(device => device.Serial == serial && device.State == "device"))
                 throw new InvalidOperationException("请接好 USB 手机，并在手机上允许 USB 调试。");
             Reply reply = Run("-s " + serial + " shell ip -o -4 addr show scope global", null);
-            System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(reply.Output,
+            Match match = Regex.Match(reply.Output,
                 @"(?mi)^\d+:\s+(?:wlan|wifi)\d+\s+inet\s+(\d+(?:\.\d+){3})/");
-            System.Net.IPAddress address;
-            if (match.Success && System.Net.IPAddress.TryParse(match.Groups[1].Value, out address))
+            IPAddress address;
+            if (match.Success && IPAddress.TryParse(match.Groups[1].Value, out address))
                 return address;
             throw new InvalidOperationException("没有读到手机的 Wi-Fi 地址。请先连上同一局域网，或填入手机上显示的观看地址。");
         }
 
         public void InstallScreenStream(string serial, string apkPath) {
-            if (!System.Linq.Enumerable.Any(FindUsbDevices(), device => device.Serial == serial && device.State == "device") ||
-                !System.Text.RegularExpressions.Regex.IsMatch(serial, @"^[A-Za-z0-9_.:\[\]%-]+$"))
+            if (!FindUsbDevices().Any(device => device.Serial == serial && device.State == "device") ||
+                !Regex.IsMatch(serial, @"^[A-Za-z0-9_.:\[\]%-]+$"))
                 throw new InvalidOperationException("请接好要安装的 USB 安卓手机，并在手机上确认 USB 调试。");
-            System.Security.Cryptography.SHA256 checksum;
+            SHA256 checksum;
             using (var apk = File.OpenRead(apkPath))
-            using (checksum = System.Security.Cryptography.SHA256.Create()) {
+            using (checksum = SHA256.Create()) {
                 string hash = BitConverter.ToString(checksum.ComputeHash(apk)).Replace("-", "");
                 if (hash != "430ED12567B2C331401FC83712B9855043E089AE733A24A33936F925472A0A2F")
                     throw new InvalidOperationException("ScreenStream 安装包与已验签的 4.5.2 版本不一致。");
             }
             string packageCommand = "-s " + serial + " shell dumpsys package info.dvkr.screenstream";
-            var installed = System.Text.RegularExpressions.Regex.Match(Run(packageCommand, null).Output,
+            var installed = Regex.Match(Run(packageCommand, null).Output,
                 @"(?m)^\s*versionCode=([0-9]+)");
             int versionCode;
             if (!installed.Success || !int.TryParse(installed.Groups[1].Value, out versionCode) || versionCode < 45002) {
                 const int installTimeout = 90000;
                 Reply result = Run("-s " + serial + " install --no-streaming -r ScreenStream-4.5.2.apk",
                     null, installTimeout, Path.GetDirectoryName(apkPath));
-                if (result.ExitCode != 0 || !System.Text.RegularExpressions.Regex.IsMatch(result.Output, @"(?m)^Success\s*$")) {
+                if (result.ExitCode != 0 || !Regex.IsMatch(result.Output, @"(?m)^Success\s*$")) {
                     if (result.Output.Contains("INSTALL_FAILED_ABORTED") || result.Output.Contains("INSTALL_FAILED_USER_RESTRICTED"))
                         throw new InvalidOperationException("手机尚未确认安装。请解锁手机，重新点击安装，并查看手机上的确认提示。");
                     if (result.Output.Contains("INSTALL_FAILED_UPDATE_INCOMPATIBLE"))
                         throw new InvalidOperationException("手机已有不同签名的 ScreenStream。请继续使用现有版本，或用原渠道更新。");
-                    var installError = System.Text.RegularExpressions.Regex.Match(result.Output, @"INSTALL_FAILED_[A-Z_]+");
+                    var installError = Regex.Match(result.Output, @"INSTALL_FAILED_[A-Z_]+");
                     throw new InvalidOperationException("安装未完成" + (installError.Success
                         ? "（" + installError.Value + "）"
                         : "。请检查 USB 连接后再试。"));
                 }
             }
-            var confirm = System.Text.RegularExpressions.Regex.Match(Run(packageCommand, null).Output,
+            var confirm = Regex.Match(Run(packageCommand, null).Output,
                 @"(?m)^\s*versionCode=([0-9]+)");
             if (!confirm.Success || !int.TryParse(confirm.Groups[1].Value, out versionCode) || versionCode < 45002)
                 throw new InvalidOperationException("手机未返回可核对的 ScreenStream 版本。");
         }
 
-        public System.Diagnostics.Process OpenWindow(string serial, string title) {
-            if (!System.Text.RegularExpressions.Regex.IsMatch(serial, @"^[A-Za-z0-9_.:\[\]%-]+$") ||
-                !System.Text.RegularExpressions.Regex.IsMatch(title, @"^Android-[0-9]+$"))
+        public Process OpenWindow(string serial, string title) {
+            if (!Regex.IsMatch(serial, @"^[A-Za-z0-9_.:\[\]%-]+$") ||
+                !Regex.IsMatch(title, @"^Android-[0-9]+$"))
                 throw new InvalidOperationException("安卓设备标识无效，请重新连接。");
-            var info = new System.Diagnostics.ProcessStartInfo(scrcpy, "--serial=" + serial + " --window-title=" + title + " --no-audio --max-fps=30") {
+            var info = new ProcessStartInfo(scrcpy, "--serial=" + serial + " --window-title=" + title + " --no-audio --max-fps=30") {
                 WorkingDirectory = Path.GetDirectoryName(scrcpy), UseShellExecute = false, CreateNoWindow = true
             };
             info.EnvironmentVariables["ADB"] = adb;
-            var process = System.Diagnostics.Process.Start(info);
+            var process = Process.Start(info);
             if (process == null)
                 throw new InvalidOperationException("无法启动安卓投屏窗口。");
             if (process.WaitForExit(400)) {
@@ -201,9 +208,8 @@ namespace PhoneStage {
             return process;
         }
 
-        System.Net.IPEndPoint FindPairingEndpoint() {
-            System.Net.IPEndPoint[] found = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(ReadServices(), service => service.Type == PairingType), service => service.Address)));
+        IPEndPoint FindPairingEndpoint() {
+            IPEndPoint[] found = ReadServices().Where(service => service.Type == PairingType).Select(service => service.Address).Distinct().ToArray();
             if (found.Length == 1)
                 return found[0];
             throw found.Length == 0
@@ -212,11 +218,11 @@ namespace PhoneStage {
         }
 
         Service[] ReadServices() {
-            var services = new System.Collections.Generic.List<Service>();
+            var services = new List<Service>();
             Reply reply = Run("mdns services", null);
-            foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(reply.Output,
+            foreach (Match match in Regex.Matches(reply.Output,
                 @"(?m)^\s*(\S+)[ \t]+(_adb-tls-(?:pairing|connect)\._tcp\.?)[ \t]+(\S+)[ \t]*\r?$")) {
-                System.Net.IPEndPoint endpoint;
+                IPEndPoint endpoint;
                 if (TryAddress(match.Groups[3].Value, out endpoint))
                     services.Add(new Service { Name = match.Groups[1].Value, Type = match.Groups[2].Value.TrimEnd('.'), Address = endpoint });
             }
@@ -225,59 +231,57 @@ namespace PhoneStage {
 
         string[] ReadOnline() {
             Reply reply = Run("devices -l", null);
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Distinct(
-                System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<System.Text.RegularExpressions.Match>(
-                System.Text.RegularExpressions.Regex.Matches(reply.Output, @"(?m)^([A-Za-z0-9_.:\[\]%-]+)[ \t]+device\b")), match => match.Groups[1].Value),
-                StringComparer.OrdinalIgnoreCase));
+            return Regex.Matches(reply.Output, @"(?m)^([A-Za-z0-9_.:\[\]%-]+)[ \t]+device\b").Cast<Match>()
+                .Select(match => match.Groups[1].Value).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
-        string FindOnline(System.Net.IPAddress ip, string guid) {
+        string FindOnline(IPAddress ip, string guid) {
             string[] online = ReadOnline();
             if (guid.Length > 0) {
-                string exact = System.Linq.Enumerable.FirstOrDefault(online,
+                string exact = online.FirstOrDefault(
                     device => device.TrimEnd('.').Equals(guid + "._adb-tls-connect._tcp", StringComparison.OrdinalIgnoreCase));
                 if (exact != null)
                     return exact;
             }
-            return System.Linq.Enumerable.FirstOrDefault(online, device => {
-                System.Net.IPEndPoint endpoint;
+            return online.FirstOrDefault(device => {
+                IPEndPoint endpoint;
                 return TryAddress(device, out endpoint) && endpoint.Address.Equals(ip);
             });
         }
 
-        static System.Net.IPEndPoint ParseAddress(string value, string location) {
-            System.Net.IPEndPoint endpoint;
+        static IPEndPoint ParseAddress(string value, string location) {
+            IPEndPoint endpoint;
             if (TryAddress(value, out endpoint))
                 return endpoint;
             throw new InvalidOperationException("请填写手机「" + location + "」里显示的 IP:端口。");
         }
 
-        static bool TryAddress(string value, out System.Net.IPEndPoint endpoint) {
+        static bool TryAddress(string value, out IPEndPoint endpoint) {
             endpoint = null;
             int colon = value.LastIndexOf(':');
             if (colon <= 0)
                 return false;
-            System.Net.IPAddress ip;
+            IPAddress ip;
             int port;
-            if (!System.Net.IPAddress.TryParse(value.Substring(0, colon).Trim('[', ']'), out ip) ||
-                !int.TryParse(value.Substring(colon + 1), System.Globalization.NumberStyles.None,
-                    System.Globalization.CultureInfo.InvariantCulture, out port) || port <= 0 || port > 65535)
+            if (!IPAddress.TryParse(value.Substring(0, colon).Trim('[', ']'), out ip) ||
+                !int.TryParse(value.Substring(colon + 1), NumberStyles.None,
+                    CultureInfo.InvariantCulture, out port) || port <= 0 || port > 65535)
                 return false;
-            endpoint = new System.Net.IPEndPoint(ip, port);
+            endpoint = new IPEndPoint(ip, port);
             return true;
         }
 
         Reply Run(string args, string pin, int timeout = 12000, string workingDirectory = "") {
-            var info = new System.Diagnostics.ProcessStartInfo(adb, args) {
+            var info = new ProcessStartInfo(adb, args) {
                 UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = workingDirectory,
                 RedirectStandardInput = pin != null, RedirectStandardOutput = true, RedirectStandardError = true
             };
-            var process = System.Diagnostics.Process.Start(info);
+            var process = Process.Start(info);
             try {
             if (process == null)
                 throw new InvalidOperationException("无法启动安卓连接工具。");
-            System.Threading.Tasks.Task<string> output = process.StandardOutput.ReadToEndAsync();
-            System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
+            Task<string> error = process.StandardError.ReadToEndAsync();
             if (pin != null) {
                 process.StandardInput.WriteLine(pin);
                 process.StandardInput.Close();
@@ -289,7 +293,7 @@ namespace PhoneStage {
                 throw new TimeoutException("等待手机响应超时。请检查手机是否保持解锁，并在同一个 Wi-Fi 上。");
             }
             try {
-                if (!System.Threading.Tasks.Task.WaitAll(new System.Threading.Tasks.Task[] { output, error }, 1800))
+                if (!Task.WaitAll(new Task[] { output, error }, 1800))
                     throw new TimeoutException("安卓连接工具返回超时，请重试。");
             } catch (AggregateException) {
                 throw new IOException("Could not read the Android connection tool output.");
@@ -304,7 +308,7 @@ namespace PhoneStage {
         sealed class Service {
             public string Name;
             public string Type;
-            public System.Net.IPEndPoint Address;
+            public IPEndPoint Address;
         }
 
         sealed class Reply {
